@@ -211,7 +211,7 @@ public sealed class AnaPencere : Window
     /// </summary>
     private async Task BaslatAsync()
     {
-        _ajan = new UzakAjan("https://support.example");
+        _ajan = new UzakAjan(Program.Adres("https://support.example"));
         _ajan.Degisti += () => Dispatcher.UIThread.Post(Yenile);
         // Assigned rather than subscribed, so there is exactly one approver; OnaySorAsync answers
         // with the user's yes or no.
@@ -317,6 +317,7 @@ public sealed class AnaPencere : Window
         {
             _yonetici.OturumBasladi -= Basladi;
             _yonetici.OturumReddedildi -= Reddedildi;
+            Ayar.GecmiseEkle(id);
             new IzlemePencere(_yonetici, oturum, Bicim.Id(id)).Show();
             _girisDurum.Text = "Bağlantı açıldı.";
             _baglan.IsEnabled = true;
@@ -342,9 +343,9 @@ public sealed class AnaPencere : Window
     private async Task GirisHazirlaAsync()
     {
         _girisDurum.Text = "Hazırlanıyor…";
-        _yonetici ??= new UzakYonetici("https://support.example");
+        _yonetici ??= new UzakYonetici(Program.Adres("https://support.example"));
         await _yonetici.BaslatAsync();
-        await _yonetici.GirisAsync("", Sistem.ParmakIzi(), Environment.UserName);
+        await _yonetici.GirisAsync(Environment.UserName, "", Sistem.ParmakIzi());
         _girisYapildi = true;
     }
 

@@ -47,4 +47,10 @@ public static class Ayar
     }
 
     public static string[] Gecmis() => Oku().Gecmis ?? [];
+
+    /// <summary>Oturum açılan numarayı geçmişin başına yazar; aynı numara bir kez durur.</summary>
+    public static void GecmiseEkle(string id)
+    {
+        var a = Oku(); a = a with { Gecmis = [id, .. (a.Gecmis ?? []).Where(n => n != id)] }; Yaz(a);
+    }
 }
