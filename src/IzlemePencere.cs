@@ -82,10 +82,11 @@ public sealed class IzlemePencere : Window
         ust.Children.Add(tam);
 
         // Görüntü kalitesi: hız ↔ netlik dengesi (hazır profiller).
-        var kalite = new ComboBox { Margin = new Thickness(8, 6), Width = 150, SelectedIndex = 1 };
+        var kalite = new ComboBox { Margin = new Thickness(8, 6), Width = 150 };
         kalite.Items.Add("Akıcı (düşük kalite)");
         kalite.Items.Add("Dengeli");
         kalite.Items.Add("Net (yüksek kalite)");
+        kalite.SelectedIndex = 1;
         kalite.SelectionChanged += async (_, _) =>
         {
             _akis = kalite.SelectedIndex switch
