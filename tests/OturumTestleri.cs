@@ -13,13 +13,16 @@ public sealed class Sunucu : IDisposable
     private readonly Process _surec;
     public readonly string Adres;
 
-    public Sunucu()
+    public Sunucu() : this(null) { }
+
+    /// <summary>klasor verilirse sunucu güncellemeyi (surum.txt ve program dosyası) oradan sunar.</summary>
+    internal Sunucu(string? klasor)
     {
         var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
         var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
         Adres = "http://127.0.0.1:" + port;
         var dll = Path.Combine(Kok, "stubs/RelaySunucu/bin/Debug/net10.0/RelaySunucu.dll");
-        _surec = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --Port {port}") { RedirectStandardOutput = true, WorkingDirectory = Kok })!;
+        _surec = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --Port {port}" + (klasor is null ? "" : $" --GuncellemeKlasoru \"{klasor}\"")) { RedirectStandardOutput = true, WorkingDirectory = Kok })!;
         _surec.BeginOutputReadLine();
         using var http = new HttpClient();
         for (var i = 0; i < 100; i++)
@@ -117,10 +120,15 @@ public class OturumTestleri(Sunucu sunucu) : IClassFixture<Sunucu>
 public sealed class GeciciEv : IDisposable
 {
     public readonly string Yol = Directory.CreateTempSubdirectory("destia-ev").FullName;
+    private readonly string? _eski = Environment.GetEnvironmentVariable("HOME");
     public GeciciEv()
     {
         Environment.SetEnvironmentVariable("HOME", Yol);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
     }
-    public void Dispose() { try { Directory.Delete(Yol, true); } catch { } }
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("HOME", _eski);
+        try { Directory.Delete(Yol, true); } catch { }
+    }
 }
