@@ -34,11 +34,11 @@ public class GuncellemeTestleri
 
         // Yerine geçen 2.0.0 kendini güncel bulur ve arayüzü açar.
         var gunluk = Path.Combine(ev.Yol, ".local/share/GalmeTro/gunluk/hata.log");
+        string YeniAcilis() => File.Exists(gunluk) ? File.ReadAllText(gunluk).Split("sürüm=2.0.0").Last() : "";
         try
         {
-            for (var i = 0; i < 150 && !(File.Exists(gunluk) && File.ReadAllText(gunluk).Split("sürüm=2.0.0").Last().Contains("arayüz başlıyor")); i++)
-                await Task.Delay(200);
-            Assert.Contains("arayüz başlıyor", File.ReadAllText(gunluk).Split("sürüm=2.0.0").Last());
+            for (var i = 0; i < 150 && !YeniAcilis().Contains("arayüz başlıyor"); i++) await Task.Delay(200);
+            Assert.Contains("arayüz başlıyor", YeniAcilis());
         }
         finally
         {

@@ -62,11 +62,9 @@ public class OturumTestleri(Sunucu sunucu) : IClassFixture<Sunucu>
 
         await using var yon = new UzakYonetici(sunucu.Adres);
         var basladi = new TaskCompletionSource<OturumBasladi>(); var kare = new TaskCompletionSource<Kare>();
-        var bitti = new TaskCompletionSource<string>();
         yon.OturumBasladi += o => basladi.TrySetResult(o);
         yon.KareGeldi += k => kare.TrySetResult(k);
         yon.PanoGeldi += p => pano.TrySetResult(p.Metin);
-        yon.OturumBitti += s => bitti.TrySetResult(s);
         await yon.BaslatAsync();
         Assert.True((await yon.GirisAsync("Ali", "", "")).Basarili);
         await yon.OturumAcAsync("", ajan.Id);
