@@ -98,7 +98,14 @@ public class KuralTestleri
         var alan = y.Alan();
         g.Uygula(new GirisOlay(GirisTur.Hareket, 0.5, 0.25, 0), alan);
         var d = XOpenDisplay(null);
-        XQueryPointer(d, XDefaultRootWindow(d), out _, out _, out var x, out var yy, out _, out _, out _);
-        Assert.Equal((alan.X + (alan.W - 1) / 2, alan.Y + (alan.H - 1) / 4), (x, yy));
+        var beklenen = (alan.X + (alan.W - 1) / 2, alan.Y + (alan.H - 1) / 4);
+        (int, int) konum = default;
+        // XFlush yalnız gönderir; sunucu hareketi bu bağlantının sorgusundan sonra işleyebilir.
+        for (var i = 0; i < 50 && konum != beklenen; i++, Thread.Sleep(20))
+        {
+            XQueryPointer(d, XDefaultRootWindow(d), out _, out _, out var x, out var yy, out _, out _, out _);
+            konum = (x, yy);
+        }
+        Assert.Equal(beklenen, konum);
     }
 }

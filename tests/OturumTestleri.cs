@@ -70,8 +70,9 @@ public class OturumTestleri(Sunucu sunucu) : IClassFixture<Sunucu>
         await yon.OturumAcAsync("", ajan.Id);
 
         await Bekle(basladi);
-        Assert.Equal(AjanDurum.DestekVeriliyor, ajan.Durum);
+        // Ajan ilk kareyi ancak DestekVeriliyor'a geçtikten sonra gönderir.
         Assert.True((await Bekle(kare)).TamKare);
+        Assert.Equal(AjanDurum.DestekVeriliyor, ajan.Durum);
         await yon.SohbetGonderAsync("merhaba");
         Assert.Equal("merhaba", await Bekle(sohbet));
         await ajan.PanoGonderAsync("kopya");
