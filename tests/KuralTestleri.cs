@@ -99,13 +99,13 @@ public class KuralTestleri
         g.Uygula(new GirisOlay(GirisTur.Hareket, 0.5, 0.25, 0), alan);
         var d = XOpenDisplay(null);
         var beklenen = (alan.X + (alan.W - 1) / 2, alan.Y + (alan.H - 1) / 4);
-        (int, int) konum = default;
-        // XFlush yalnız gönderir; sunucu hareketi bu bağlantının sorgusundan sonra işleyebilir.
-        for (var i = 0; i < 50 && konum != beklenen; i++, Thread.Sleep(20))
+        (int, int) Konum()
         {
             XQueryPointer(d, XDefaultRootWindow(d), out _, out _, out var x, out var yy, out _, out _, out _);
-            konum = (x, yy);
+            return (x, yy);
         }
-        Assert.Equal(beklenen, konum);
+        // XFlush yalnız gönderir; sunucu hareketi bu bağlantının sorgusundan sonra işleyebilir.
+        for (var i = 0; i < 50 && Konum() != beklenen; i++) Thread.Sleep(20);
+        Assert.Equal(beklenen, Konum());
     }
 }
