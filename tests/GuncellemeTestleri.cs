@@ -13,7 +13,7 @@ public class GuncellemeTestleri
         string Yayimla(string surum)
         {
             var cikti = Path.Combine(yayin, surum);
-            var p = Process.Start("dotnet", ["publish", Path.Combine(Sunucu.Kok, "src"), "-r", "linux-x64", "-p:PublishSingleFile=true",
+            var p = Process.Start("dotnet", ["publish", Path.Combine(Sunucu.Kok, "src"), "--use-current-runtime", "-p:PublishSingleFile=true",
                 "--self-contained", "false", "-p:Version=" + surum, "-o", cikti, "-v", "q", "-nodeReuse:false"])!;
             p.WaitForExit();
             Assert.Equal(0, p.ExitCode);
