@@ -71,9 +71,9 @@ public sealed class UzakAjan : IAsyncDisposable
     public async Task BaslatAsync()
     {
         try { using var y = new EkranYakala(); _ekran = y.Bilgi(); } catch { /* ekran yok */ }
-        Ayarla(AjanDurum.Basliyor);
-        try { await _hub.StartAsync(); }
-        catch { Ayarla(AjanDurum.Kopuk); throw; }
+        // İlk başlatma hatası bildirim doğurmaz: sebebini çağıran gösterir (sonra işlenen bir
+        // bildirim onu ezerdi); Kopuk yalnız kurulmuş bağlantı koptuğunda, yeniden denenirken.
+        await _hub.StartAsync();
         await KaydolAsync();
     }
 

@@ -113,6 +113,20 @@ public class OturumTestleri(Sunucu sunucu) : IClassFixture<Sunucu>
         }
         Assert.Equal(AjanDurum.Hazir, ajan.Durum);
     }
+
+    [Fact]
+    public async Task Ulasilamayan_sunucu_sebebiyle_bildirilir_durum_bildirimi_ezmez()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        await using var ajan = new UzakAjan("http://127.0.0.1:" + port);
+        var bildirim = 0;
+        ajan.Degisti += () => bildirim++;
+        var hata = await Assert.ThrowsAnyAsync<Exception>(ajan.BaslatAsync);
+        Assert.Contains("Connection refused", hata.Message);
+        // Pencere sebebi kırmızı yazar; bir durum bildirimi sonradan onu ezerdi.
+        Assert.Equal(0, bildirim);
+    }
 }
 
 /// <summary>Ayar ve İndirilenler için geçici bir HOME.</summary>
