@@ -18,8 +18,7 @@ public sealed class Sunucu : IDisposable
     /// <summary>klasor verilirse sunucu güncellemeyi (surum.txt ve program dosyası) oradan sunar.</summary>
     internal Sunucu(string? klasor)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        var port = BosPort();
         Adres = "http://127.0.0.1:" + port;
         var dll = Path.Combine(Kok, "stubs/RelaySunucu/bin/Debug/net10.0/RelaySunucu.dll");
         _surec = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --Port {port}" + (klasor is null ? "" : $" --GuncellemeKlasoru \"{klasor}\"")) { RedirectStandardOutput = true, WorkingDirectory = Kok })!;
@@ -29,6 +28,14 @@ public sealed class Sunucu : IDisposable
         {
             try { http.GetAsync(Adres).Wait(); return; } catch { Thread.Sleep(200); }
         }
+    }
+
+    /// <summary>Şu an kimsenin dinlemediği bir yerel port.</summary>
+    public static int BosPort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        return port;
     }
 
     private static string KokBul()
@@ -117,9 +124,7 @@ public class OturumTestleri(Sunucu sunucu) : IClassFixture<Sunucu>
     [Fact]
     public async Task Ulasilamayan_sunucu_sebebiyle_bildirilir_durum_bildirimi_ezmez()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        await using var ajan = new UzakAjan("http://127.0.0.1:" + port);
+        await using var ajan = new UzakAjan("http://127.0.0.1:" + Sunucu.BosPort());
         var bildirim = 0;
         ajan.Degisti += () => bildirim++;
         var hata = await Assert.ThrowsAnyAsync<Exception>(ajan.BaslatAsync);
