@@ -302,13 +302,23 @@ public sealed class AnaPencere : Window
     {
         var id = new string(_uzakId.Text?.Where(char.IsAsciiDigit).ToArray() ?? []);
         if (id.Length != Kimlik.Uzunluk) return;
-        // The button stays disabled until the server answers with either a start or a rejection.
+        // The button stays disabled until the server answers with a start or a rejection, or the
+        // request fails.
         _baglan.IsEnabled = false;
         // Genel erişilebilir sunucuda herkes bağlanabilsin diye PIN istenmez —
         // erişim, hedef ekrandaki onayla verilir (TeamViewer modeli).
 
-        await GirisHazirlaAsync();
-        await _yonetici.OturumAcAsync("", id);
+        try
+        {
+            await GirisHazirlaAsync();
+            // Subscribed before the request, so an answer that comes before the call returns still
+            // reaches them.
+            _yonetici.OturumBasladi += Basladi;
+            _yonetici.OturumReddedildi += Reddedildi;
+            await _yonetici.OturumAcAsync("", id);
+        }
+        // An unreachable server or a failed login is shown like a rejection.
+        catch (Exception e) { Reddedildi("Bağlanılamadı: " + e.Message); }
 
         // Both handlers unsubscribe themselves on the first answer, so a later attempt on the
         // reused _yonetici never runs this attempt's handlers. A start opens an IzlemePencere for
@@ -331,9 +341,6 @@ public sealed class AnaPencere : Window
             _girisDurum.Text = sebep;
             _baglan.IsEnabled = true;
         });
-
-        _yonetici.OturumBasladi += Basladi;
-        _yonetici.OturumReddedildi += Reddedildi;
     }
 
     /// <summary>

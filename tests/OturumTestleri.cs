@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
 using GalmeTro.Ajan;
 using GalmeTro.Shared;
 
@@ -119,6 +122,8 @@ public class OturumTestleri(Sunucu sunucu) : IClassFixture<Sunucu>
             yon.OturumReddedildi -= h;
         }
         Assert.Equal(AjanDurum.Hazir, ajan.Durum);
+        // Pencere, çağrı dönmeden gelen reddi de yazar ve düğmeyi yeniden açar.
+        Assert.Contains("yok", await PenceredenBaglan(sunucu.Adres, "000000000"));
     }
 
     [Fact]
@@ -131,7 +136,33 @@ public class OturumTestleri(Sunucu sunucu) : IClassFixture<Sunucu>
         Assert.Contains("Connection refused", hata.Message);
         // Pencere sebebi kırmızı yazar; bir durum bildirimi sonradan onu ezerdi.
         Assert.Equal(0, bildirim);
+        // Pencerenin Bağlan'ı da sebebi yazar; hata programı düşürmez, düğme yeniden açılır.
+        using var ev = new GeciciEv();
+        Assert.Contains("Connection refused", await PenceredenBaglan("http://127.0.0.1:" + Sunucu.BosPort(), "123456789"));
     }
+
+    private static readonly HeadlessUnitTestSession Arayuz = HeadlessUnitTestSession.StartNew(typeof(App));
+
+    /// <summary>
+    /// Ana pencereyi başsız açar, ajan başlayınca numarayı yazıp Bağlan'a basar; düğme yeniden
+    /// açılınca bağlantı durum satırını verir.
+    /// </summary>
+    private static Task<string> PenceredenBaglan(string adres, string numara) => Arayuz.Dispatch(async () =>
+    {
+        Environment.SetEnvironmentVariable("DESTIA_SUNUCU", adres);
+        var p = new AnaPencere();
+        p.Show();
+        var yigin = (StackPanel)p.Content!;
+        var dugme = yigin.Children.OfType<Button>().First(b => "Bağlan".Equals(b.Content));
+        var satir = (TextBlock)yigin.Children[yigin.Children.IndexOf(dugme) + 1];
+        for (var i = 0; i < 300 && satir.Text != "Karşı tarafın numarasını girip Bağlan'a basın."; i++) await Task.Delay(100);
+        yigin.Children.OfType<TextBox>().First().Text = numara;
+        dugme.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        for (var i = 0; i < 300 && !dugme.IsEnabled; i++) await Task.Delay(100);
+        Environment.SetEnvironmentVariable("DESTIA_SUNUCU", null);
+        p.Close();
+        return satir.Text ?? "";
+    }, CancellationToken.None);
 }
 
 /// <summary>Ayar ve İndirilenler için geçici bir HOME.</summary>

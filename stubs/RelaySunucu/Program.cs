@@ -69,14 +69,13 @@ public sealed class UzakHub(Merkez m, IHubContext<UzakHub> baglam) : Hub
         var oturum = Guid.NewGuid().ToString("N");
         var yonetici = Context.ConnectionId;
         var ad = m.Adlar.GetValueOrDefault(yonetici, "");
-        _ = Task.Run(() => OnaySorAsync(oturum, yonetici, ad, istek.Id));
+        // Hemen işlenir: bilinmeyen numaranın reddi bu yanıttan önce gider.
+        _ = OnaySorAsync(oturum, yonetici, ad, istek.Id);
         return new BaglanSonuc(oturum);
     }
 
     private async Task OnaySorAsync(string oturum, string yonetici, string ad, string id)
     {
-        // Yönetici sonuç olaylarına yanıtı aldıktan sonra abone olur: sonucu ondan sonra gönder.
-        await Task.Delay(500);
         var yon = baglam.Clients.Client(yonetici);
         Ajan? a;
         string? sebep = null;
