@@ -153,15 +153,10 @@ public sealed class IzlemePencere : Window
         _yonetici.SohbetGeldi += SohbetGeldi;
         _yonetici.EkranGuncellendi += EkranGuncellendi;
         // Uzak taraftan gelen pano → burada uygula.
-        _yonetici.PanoGeldi += p => Dispatcher.UIThread.Post(async () =>
-        {
-            if (_pano != null) await _pano.Uygula(p.Metin);
-        });
+        _yonetici.PanoGeldi += PanoGeldi;
         // Dosya aktarım bildirimleri (UI thread'inde sohbet paneline yaz).
-        _yonetici.Dosya.Baslama += (ad, boyut) =>
-            Dispatcher.UIThread.Post(() => Bildir($"Dosya alınıyor: {ad} ({Boyut(boyut)})"));
-        _yonetici.Dosya.DosyaAlindi += yol =>
-            Dispatcher.UIThread.Post(() => Bildir("Dosya İndirilenler'e kaydedildi: " + Path.GetFileName(yol)));
+        _yonetici.Dosya.Baslama += DosyaBasladi;
+        _yonetici.Dosya.DosyaAlindi += DosyaAlindi;
 
         // Girdileri yakala (görüntü odaktayken).
         _gorunum.Focusable = true;
@@ -214,7 +209,8 @@ public sealed class IzlemePencere : Window
         if (metin.Length == 0) return;
         _sohbetGiris.Text = "";
         SohbetEkle("Siz", metin, true);
-        await _yonetici.SohbetGonderAsync(metin);
+        try { await _yonetici.SohbetGonderAsync(metin); }
+        catch (Exception ex) { Bildir("Mesaj gönderilemedi: " + ex.Message, true); }
     }
 
     private void SohbetGeldi(Sohbet s) => Dispatcher.UIThread.Post(() =>
@@ -274,6 +270,14 @@ public sealed class IzlemePencere : Window
 
     private void KareGeldi(Kare k) => Dispatcher.UIThread.Post(() => _gorunum.ParcaUygula(k));
     private void EkranGuncellendi(EkranBilgi e) => Dispatcher.UIThread.Post(() => _gorunum.Baslat(e));
+    private void PanoGeldi(Pano p) => Dispatcher.UIThread.Post(async () =>
+    {
+        if (_pano != null) await _pano.Uygula(p.Metin);
+    });
+    private void DosyaBasladi(string ad, long boyut) =>
+        Dispatcher.UIThread.Post(() => Bildir($"Dosya alınıyor: {ad} ({Boyut(boyut)})"));
+    private void DosyaAlindi(string yol) =>
+        Dispatcher.UIThread.Post(() => Bildir("Dosya İndirilenler'e kaydedildi: " + Path.GetFileName(yol)));
     private void Bitti(string sebep) => Dispatcher.UIThread.Post(() => { _bilgi.Text = "Bağlantı bitti: " + sebep; Close(); });
 
     // Kısayol kombinasyonları (Ctrl/Alt basılıyken) metne düşmez; olduğu gibi gider.
@@ -321,6 +325,9 @@ public sealed class IzlemePencere : Window
         _yonetici.OturumBitti -= Bitti;
         _yonetici.SohbetGeldi -= SohbetGeldi;
         _yonetici.EkranGuncellendi -= EkranGuncellendi;
+        _yonetici.PanoGeldi -= PanoGeldi;
+        _yonetici.Dosya.Baslama -= DosyaBasladi;
+        _yonetici.Dosya.DosyaAlindi -= DosyaAlindi;
         await _yonetici.BitirAsync();
         base.OnClosed(e);
     }

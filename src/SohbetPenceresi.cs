@@ -110,7 +110,8 @@ public sealed class SohbetPenceresi : Window
         if (metin.Length == 0) return;
         _giris.Text = "";
         Ekle(metin, true);
-        await _gonder(metin);
+        try { await _gonder(metin); }
+        catch (Exception ex) { Ekle("Mesaj gönderilemedi: " + ex.Message, true); }
     }
 
     private static readonly Avalonia.Media.Color Koyu = Avalonia.Media.Color.FromRgb(27, 60, 68);
