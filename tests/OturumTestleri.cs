@@ -129,7 +129,8 @@ public class OturumTestleri(Sunucu sunucu) : IClassFixture<Sunucu>
     [Fact]
     public async Task Ulasilamayan_sunucu_sebebiyle_bildirilir_durum_bildirimi_ezmez()
     {
-        await using var ajan = new UzakAjan("http://127.0.0.1:" + Sunucu.BosPort());
+        var kapali = "http://127.0.0.1:" + Sunucu.BosPort();
+        await using var ajan = new UzakAjan(kapali);
         var bildirim = 0;
         ajan.Degisti += () => bildirim++;
         var hata = await Assert.ThrowsAnyAsync<Exception>(ajan.BaslatAsync);
@@ -138,7 +139,7 @@ public class OturumTestleri(Sunucu sunucu) : IClassFixture<Sunucu>
         Assert.Equal(0, bildirim);
         // Pencerenin Bağlan'ı da sebebi yazar; hata programı düşürmez, düğme yeniden açılır.
         using var ev = new GeciciEv();
-        Assert.Contains("Connection refused", await PenceredenBaglan("http://127.0.0.1:" + Sunucu.BosPort(), "123456789"));
+        Assert.Contains("Connection refused", await PenceredenBaglan(kapali, "123456789"));
     }
 
     private static readonly HeadlessUnitTestSession Arayuz = HeadlessUnitTestSession.StartNew(typeof(App));
