@@ -19,13 +19,13 @@ public static class Tuslar
 
         switch (k)
         {
-            case Key.Enter: return Vk13Enter;
-            case Key.Escape: return Vk27Esc;
-            case Key.Back: return Vk8Back;
-            case Key.Tab: return Vk9Tab;
-            case Key.Space: return Vk32Space;
+            case Key.Enter: return VkEnter;
+            case Key.Escape: return VkEscape;
+            case Key.Back: return VkBack;
+            case Key.Tab: return VkTab;
+            case Key.Space: return VkSpace;
             case Key.Insert: return VkInsert;
-            case Key.Delete: return Vk46Delete;
+            case Key.Delete: return VkDelete;
             case Key.Home: return VkHome;
             case Key.End: return VkEnd;
             case Key.PageUp: return VkPageUp;
@@ -39,22 +39,22 @@ public static class Tuslar
             case Key.LeftAlt: case Key.RightAlt: return VkMenu;
             case Key.LWin: case Key.RWin: return VkLWin;
             case Key.CapsLock: return VkCapital;
-            case Key.OemPlus: return 0xBB;       // =
-            case Key.OemMinus: return 0xBD;      // -
-            case Key.OemComma: return 0xBC;      // ,
-            case Key.OemPeriod: return 0xBE;     // .
-            case Key.OemQuestion: return 0xBF;   // /
-            case Key.OemTilde: return 0xC0;      // `
-            case Key.OemOpenBrackets: return 0xDB;  // [
-            case Key.OemCloseBrackets: return 0xDD; // ]
-            case Key.OemPipe: return 0xDC;       // \
-            case Key.OemSemicolon: return 0xBA;  // ;
-            case Key.OemQuotes: return 0xDE;     // '
-            case Key.Multiply: return 0x6A;      // NumPad *
-            case Key.Add: return 0x6B;           // NumPad +
-            case Key.Subtract: return 0x6D;      // NumPad -
-            case Key.Decimal: return 0x6E;       // NumPad .
-            case Key.Divide: return 0x6F;        // NumPad /
+            case Key.OemPlus: return VkOemPlus; // =
+            case Key.OemMinus: return VkOemMinus; // -
+            case Key.OemComma: return VkOemComma; // ,
+            case Key.OemPeriod: return VkOemPeriod; // .
+            case Key.OemQuestion: return VkOemQuestion; // /
+            case Key.OemTilde: return VkOemTilde; // `
+            case Key.OemOpenBrackets: return VkOemOpenBrackets; // [
+            case Key.OemCloseBrackets: return VkOemCloseBrackets; // ]
+            case Key.OemPipe: return VkOemPipe; // \
+            case Key.OemSemicolon: return VkOemSemicolon; // ;
+            case Key.OemQuotes: return VkOemQuotes; // '
+            case Key.Multiply: return VkMultiply; // NumPad *
+            case Key.Add: return VkAdd; // NumPad +
+            case Key.Subtract: return VkSubtract; // NumPad -
+            case Key.Decimal: return VkDecimal; // NumPad .
+            case Key.Divide: return VkDivide; // NumPad /
             default: return 0; // bilinmeyen tuş — basma, sessizce yoksay.
         }
     }
@@ -72,11 +72,11 @@ public static class Tuslar
         if (vk >= 112 && vk <= 123) return (uint)(0xFFBE + (vk - 112));
         switch (vk)
         {
-            case Vk13Enter: return 0xFF0D;
-            case Vk27Esc: return 0xFF1B;
-            case Vk8Back: return 0xFF08;
-            case Vk9Tab: return 0xFF09;
-            case Vk32Space: return 0x0020;
+            case VkEnter: return 0xFF0D;
+            case VkEscape: return 0xFF1B;
+            case VkBack: return 0xFF08;
+            case VkTab: return 0xFF09;
+            case VkSpace: return 0x0020;
             case VkLeft: return 0xFF51;
             case VkUp: return 0xFF52;
             case VkRight: return 0xFF53;
@@ -85,7 +85,7 @@ public static class Tuslar
             case VkEnd: return 0xFF57;
             case VkPageUp: return 0xFF55;
             case VkPageDown: return 0xFF56;
-            case Vk46Delete: return 0xFFFF;
+            case VkDelete: return 0xFFFF;
             case VkInsert: return 0xFF63;
             case VkShift: return 0xFFE1;
             case VkControl: return 0xFFE3;
@@ -99,17 +99,17 @@ public static class Tuslar
             case VkAdd: return 0xFFAB;
             case VkDecimal: return 0xFFAE;
             // Noktalama (X11 keysym, ASCII uyumlu)
-            case Vk187OemPlus: return 0x3D;  // =
-            case Vk189OemMinus: return 0x2D; // -
-            case Vk188OemComma: return 0x2C; // ,
-            case Vk190OemPeriod: return 0x2E; // .
-            case Vk191OemQ: return 0x2F;     // /
-            case Vk192OemTilde: return 0x60; // `
-            case Vk219OemOpen: return 0x5B;  // [
-            case Vk221OemClose: return 0x5D; // ]
-            case Vk220OemPipe: return 0x5C;  // \
-            case Vk186OemSemi: return 0x3B;  // ;
-            case Vk222OemQuote: return 0x27; // '
+            case VkOemPlus: return 0x3D;  // =
+            case VkOemMinus: return 0x2D; // -
+            case VkOemComma: return 0x2C; // ,
+            case VkOemPeriod: return 0x2E; // .
+            case VkOemQuestion: return 0x2F;     // /
+            case VkOemTilde: return 0x60; // `
+            case VkOemOpenBrackets: return 0x5B;  // [
+            case VkOemCloseBrackets: return 0x5D; // ]
+            case VkOemPipe: return 0x5C;  // \
+            case VkOemSemicolon: return 0x3B;  // ;
+            case VkOemQuotes: return 0x27; // '
             default: return 0;
         }
     }
@@ -126,13 +126,12 @@ public static class Tuslar
     }
 
     // Windows sanal tuş kodları (Vk + tuş adı).
-#pragma warning disable IDE1006
-    private const int Vk13Enter = 13;
-    private const int Vk27Esc = 27;
-    private const int Vk8Back = 8;
-    private const int Vk9Tab = 9;
-    private const int Vk32Space = 32;
-    private const int Vk46Delete = 46;
+    private const int VkEnter = 13;
+    private const int VkEscape = 27;
+    private const int VkBack = 8;
+    private const int VkTab = 9;
+    private const int VkSpace = 32;
+    private const int VkDelete = 46;
     private const int VkHome = 36;
     private const int VkEnd = 35;
     private const int VkPageUp = 33;
@@ -152,16 +151,15 @@ public static class Tuslar
     private const int VkSubtract = 109;
     private const int VkDecimal = 110;
     private const int VkDivide = 111;
-    private const int Vk187OemPlus = 187; // Plus key
-    private const int Vk189OemMinus = 189; // Minus
-    private const int Vk188OemComma = 188; // Comma
-    private const int Vk190OemPeriod = 190; // Period
-    private const int Vk191OemQ = 191; // Forward slash
-    private const int Vk192OemTilde = 192; // Tilde (~)
-    private const int Vk219OemOpen = 219; // [
-    private const int Vk221OemClose = 221; // ]
-    private const int Vk220OemPipe = 220; // |
-    private const int Vk186OemSemi = 186; // semicolon
-    private const int Vk222OemQuote = 222; // ' (tırnak)
-#pragma warning restore IDE1006
+    private const int VkOemPlus = 187; // Plus key
+    private const int VkOemMinus = 189; // Minus
+    private const int VkOemComma = 188; // Comma
+    private const int VkOemPeriod = 190; // Period
+    private const int VkOemQuestion = 191; // Forward slash
+    private const int VkOemTilde = 192; // Tilde (~)
+    private const int VkOemOpenBrackets = 219; // [
+    private const int VkOemCloseBrackets = 221; // ]
+    private const int VkOemPipe = 220; // |
+    private const int VkOemSemicolon = 186; // semicolon
+    private const int VkOemQuotes = 222; // ' (tırnak)
 }
