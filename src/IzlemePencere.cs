@@ -26,10 +26,10 @@ public sealed class IzlemePencere : Window
     private static readonly Color Koyu = Color.FromRgb(27, 60, 68);
     private static readonly Color Teal = Color.FromRgb(33, 118, 132);
 
-    public IzlemePencere(UzakYonetici yonetici, OturumBasladi oturum, string mod)
+    public IzlemePencere(UzakYonetici yonetici, OturumBasladi oturum, string numara)
     {
         _yonetici = yonetici;
-        Title = "Telleza — " + mod;
+        Title = "Telleza — " + numara;
         Width = 1100; Height = 720; WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Background = Brushes.Black;
         _gorunum = new EkranGorunum();
@@ -113,24 +113,24 @@ public sealed class IzlemePencere : Window
         }
 
         ust.Children.Add(new Border { Child = _bilgi, Margin = new Thickness(12, 0) });
-        _bilgi.Text = mod;
+        _bilgi.Text = numara;
 
         // Sohbet paneli (sağ kenar).
         _sohbetKaydir = new ScrollViewer { Content = _sohbetListe, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto };
-        var geridn = Dugme("Gönder", Teal);
-        geridn.Margin = new Thickness(0, 6, 0, 0);
-        geridn.Click += async (_, _) => await SohbetYolla();
+        var gonderDugme = Dugme("Gönder", Teal);
+        gonderDugme.Margin = new Thickness(0, 6, 0, 0);
+        gonderDugme.Click += async (_, _) => await SohbetYolla();
         _sohbetGiris.KeyDown += async (_, e) =>
         {
             if (e.Key == Key.Enter) { e.Handled = true; await SohbetYolla(); }
         };
         var sohbetIcerik = new DockPanel { Margin = new Thickness(10) };
-        var sohbetBaslasy = new TextBlock { Text = "Sohbet", FontWeight = FontWeight.Bold, Foreground = new SolidColorBrush(Koyu), Margin = new Thickness(0, 0, 0, 8) };
-        DockPanel.SetDock(sohbetBaslasy, Dock.Top);
-        DockPanel.SetDock(geridn, Dock.Bottom);
+        var sohbetBaslik = new TextBlock { Text = "Sohbet", FontWeight = FontWeight.Bold, Foreground = new SolidColorBrush(Koyu), Margin = new Thickness(0, 0, 0, 8) };
+        DockPanel.SetDock(sohbetBaslik, Dock.Top);
+        DockPanel.SetDock(gonderDugme, Dock.Bottom);
         DockPanel.SetDock(_sohbetGiris, Dock.Bottom);
-        sohbetIcerik.Children.Add(sohbetBaslasy);
-        sohbetIcerik.Children.Add(geridn);
+        sohbetIcerik.Children.Add(sohbetBaslik);
+        sohbetIcerik.Children.Add(gonderDugme);
         sohbetIcerik.Children.Add(_sohbetGiris);
         sohbetIcerik.Children.Add(_sohbetKaydir);
         _sohbetPanel = new Border { Width = 260, Background = new SolidColorBrush(Color.FromRgb(244, 247, 248)), Child = sohbetIcerik, IsVisible = false };
@@ -170,8 +170,7 @@ public sealed class IzlemePencere : Window
 
     private Button Dugme(string yazi, Color renk)
     {
-        var b = new Button { Content = yazi, Margin = new Thickness(6, 6), Padding = new Thickness(12, 6), Background = new SolidColorBrush(renk), Foreground = Brushes.White };
-        return b;
+        return new Button { Content = yazi, Margin = new Thickness(6, 6), Padding = new Thickness(12, 6), Background = new SolidColorBrush(renk), Foreground = Brushes.White };
     }
 
     /// <summary>Monitör butonu (0 = tümü) — akışı o monitöre göre iste.</summary>
