@@ -114,8 +114,8 @@ public sealed class AnaPencere : Window
         // Zemin açık buz tonu.
         Background = new SolidColorBrush(Color.FromRgb(0xF4, 0xF7, 0xF8));
 
-        var yiginLocal = new StackPanel { Margin = new Thickness(26, 18), Spacing = 4 };
-        yiginLocal.Children.Add(new TextBlock
+        var yigin = new StackPanel { Margin = new Thickness(26, 18), Spacing = 4 };
+        yigin.Children.Add(new TextBlock
         {
             Text = "Destia",
             FontSize = 24,
@@ -123,9 +123,9 @@ public sealed class AnaPencere : Window
             Foreground = new SolidColorBrush(Koyu),
             HorizontalAlignment = HorizontalAlignment.Center
         });
-        yiginLocal.Children.Add(Etiket("Bu bilgisayarın numarası", 14));
-        yiginLocal.Children.Add(_numara);
-        yiginLocal.Children.Add(new TextBlock
+        yigin.Children.Add(Etiket("Bu bilgisayarın numarası", 14));
+        yigin.Children.Add(_numara);
+        yigin.Children.Add(new TextBlock
         {
             Text = "Destek almak için bu numarayı teknisyene söyleyin. Bağlanmak isteyeni onayladığınızda ekranınız paylaşılır.",
             FontSize = 11,
@@ -136,14 +136,14 @@ public sealed class AnaPencere : Window
             Margin = new Thickness(0, 4, 0, 0)
         });
         _durum.Margin = new Thickness(0, 8, 0, 0);
-        yiginLocal.Children.Add(_durum);
-        yiginLocal.Children.Add(new Border
+        yigin.Children.Add(_durum);
+        yigin.Children.Add(new Border
         {
             Height = 1,
             Background = new SolidColorBrush(Color.FromRgb(0xD5, 0xE1, 0xE4)),
             Margin = new Thickness(0, 14, 0, 8)
         });
-        yiginLocal.Children.Add(new TextBlock
+        yigin.Children.Add(new TextBlock
         {
             Text = "Uzak bilgisayara bağlan",
             FontSize = 15,
@@ -151,12 +151,12 @@ public sealed class AnaPencere : Window
             Foreground = new SolidColorBrush(Koyu),
             HorizontalAlignment = HorizontalAlignment.Center
         });
-        yiginLocal.Children.Add(Etiket("Numara", 12));
-        yiginLocal.Children.Add(_uzakId);
-        yiginLocal.Children.Add(_baglan);
+        yigin.Children.Add(Etiket("Numara", 12));
+        yigin.Children.Add(_uzakId);
+        yigin.Children.Add(_baglan);
         _girisDurum.Margin = new Thickness(0, 6, 0, 0);
-        yiginLocal.Children.Add(_girisDurum);
-        yiginLocal.Children.Add(_gecmisPanel);
+        yigin.Children.Add(_girisDurum);
+        yigin.Children.Add(_gecmisPanel);
         // Sürekli destek: bu bilgisayara kur ya da kaldır.
         var kuruluMu = Kurulum.KuruluMu();
         var kurDugme = new Button
@@ -170,7 +170,7 @@ public sealed class AnaPencere : Window
             Padding = new Thickness(4)
         };
         kurDugme.Click += (_, _) => { if (kuruluMu) KaldirTikla(); else KurTikla(); };
-        yiginLocal.Children.Add(kurDugme);
+        yigin.Children.Add(kurDugme);
 
         // Yönetici değilse: ekranındaki UAC/şifre istemlerini görebilmek için.
         if (!Sistem.YoneticiMi())
@@ -188,10 +188,10 @@ public sealed class AnaPencere : Window
             // The window closes only when YoneticiyeYukselt returns true; on false it stays open
             // as before.
             yoneticiDugme.Click += (_, _) => { if (Kurulum.YoneticiyeYukselt()) Close(); };
-            yiginLocal.Children.Add(yoneticiDugme);
+            yigin.Children.Add(yoneticiDugme);
         }
         // Enter in the number box does the same as pressing Bağlan.
-        Content = yiginLocal; _uzakId.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) BaglanTikla(); };
+        Content = yigin; _uzakId.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) BaglanTikla(); };
         _baglan.Click += (_, _) => BaglanTikla();
         // Built once here, so the list shows what Ayar held when the window was created.
         GecmisYenile();
@@ -252,13 +252,13 @@ public sealed class AnaPencere : Window
     }
 
     /// <summary>
-    /// Posts instead of writing directly, so it can be called from any thread; b picks red for
+    /// Posts instead of writing directly, so it can be called from any thread; hata picks red for
     /// errors and Koyu otherwise, and calls take effect in posting order.
     /// </summary>
-    private void Durum(string a, bool b) => Dispatcher.UIThread.Post(() =>
+    private void Durum(string metin, bool hata) => Dispatcher.UIThread.Post(() =>
     {
-        _durum.Text = a;
-        _durum.Foreground = new SolidColorBrush(b ? Color.FromRgb(0xC0, 0x39, 0x2B) : Koyu);
+        _durum.Text = metin;
+        _durum.Foreground = new SolidColorBrush(hata ? Color.FromRgb(0xC0, 0x39, 0x2B) : Koyu);
     });
 
     /// <summary>
@@ -287,8 +287,7 @@ public sealed class AnaPencere : Window
             };
             // Each button puts its own formatted number into the box and connects as if it had
             // been typed.
-            var numara = n;
-            dugme.Click += (_, _) => { _uzakId.Text = Bicim.Id(numara); BaglanTikla(); };
+            dugme.Click += (_, _) => { _uzakId.Text = Bicim.Id(n); BaglanTikla(); };
             _gecmisPanel.Children.Add(dugme);
         }
     }
@@ -395,7 +394,7 @@ public sealed class AnaPencere : Window
     /// false as the second argument; a null text only shows the window. The send callbacks do
     /// nothing while _ajan is null.
     /// </summary>
-    private void SohbetGoster(string a)
+    private void SohbetGoster(string metin)
     {
         if (_sohbet == null)
         {
@@ -404,11 +403,11 @@ public sealed class AnaPencere : Window
             _sohbet.Show();
         }
         else _sohbet.Activate();
-        if (a != null) _sohbet.Ekle(a, false);
+        if (metin != null) _sohbet.Ekle(metin, false);
     }
 
     /// <summary>
     /// Muted, centred caption with a small top margin, used for section and field labels.
     /// </summary>
-    private static TextBlock Etiket(string a, double b) => new() { Text = a, FontSize = b, Foreground = new SolidColorBrush(Alt), HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 0) };
+    private static TextBlock Etiket(string metin, double boyut) => new() { Text = metin, FontSize = boyut, Foreground = new SolidColorBrush(Alt), HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 0) };
 }
