@@ -25,46 +25,46 @@ public class OnayPenceresi : Window
         Background = Brushes.White;
         var ink = new SolidColorBrush(Color.FromRgb(27, 60, 68));
 
-        var govde = new StackPanel { Margin = new global::Avalonia.Thickness(24), Spacing = 10 };
+        var govde = new StackPanel { Margin = new Avalonia.Thickness(24), Spacing = 10 };
         govde.Children.Add(new TextBlock
         {
             Text = "Bilgisayarınıza bağlanmak isteniyor",
             FontSize = 18,
-            FontWeight = global::Avalonia.Media.FontWeight.SemiBold,
+            FontWeight = Avalonia.Media.FontWeight.SemiBold,
             Foreground = ink,
-            TextWrapping = global::Avalonia.Media.TextWrapping.Wrap
+            TextWrapping = Avalonia.Media.TextWrapping.Wrap
         });
         var kim = string.IsNullOrWhiteSpace(istek.TeknisyenAd) ? "Destek teknisyeni" : istek.TeknisyenAd;
-        var krm = string.IsNullOrWhiteSpace(istek.Sahip) ? "" : $" ({istek.Sahip})";
+        var sahip = string.IsNullOrWhiteSpace(istek.Sahip) ? "" : $" ({istek.Sahip})";
         govde.Children.Add(new TextBlock
         {
-            Text = $"{kim}{krm} ekranınızı görmek ve yardım etmek için izin istiyor.",
+            Text = $"{kim}{sahip} ekranınızı görmek ve yardım etmek için izin istiyor.",
             FontSize = 14,
             Foreground = ink,
-            TextWrapping = global::Avalonia.Media.TextWrapping.Wrap
+            TextWrapping = Avalonia.Media.TextWrapping.Wrap
         });
         govde.Children.Add(new TextBlock
         {
             Text = "İzin verirseniz teknisyen ekranınızı görebilir ve fare/klavyeyi kullanabilir. Bağlantıyı istediğiniz an programı kapatarak sonlandırabilirsiniz.",
             FontSize = 12,
             Foreground = new SolidColorBrush(Color.FromRgb(93, 122, 130)),
-            TextWrapping = global::Avalonia.Media.TextWrapping.Wrap
+            TextWrapping = Avalonia.Media.TextWrapping.Wrap
         });
 
         var dugmeler = new StackPanel
         {
-            Orientation = global::Avalonia.Layout.Orientation.Horizontal,
+            Orientation = Avalonia.Layout.Orientation.Horizontal,
             Spacing = 12,
-            HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Right,
-            Margin = new global::Avalonia.Thickness(0, 8, 0, 0)
+            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
+            Margin = new Avalonia.Thickness(0, 8, 0, 0)
         };
-        var red = new Button { Content = "Reddet", Padding = new global::Avalonia.Thickness(18, 10), FontSize = 14 };
+        var red = new Button { Content = "Reddet", Padding = new Avalonia.Thickness(18, 10), FontSize = 14 };
         _kabul = new Button
         {
             Content = $"Kabul et ({_kalan})",
-            Padding = new global::Avalonia.Thickness(18, 10),
+            Padding = new Avalonia.Thickness(18, 10),
             FontSize = 14,
-            FontWeight = global::Avalonia.Media.FontWeight.Bold,
+            FontWeight = Avalonia.Media.FontWeight.Bold,
             Background = new SolidColorBrush(Color.FromRgb(255, 66, 0)),
             Foreground = Brushes.White
         };
