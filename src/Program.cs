@@ -31,21 +31,21 @@ internal static class Program
     public static string Adres(string varsayilan) => Environment.GetEnvironmentVariable("DESTIA_SUNUCU") ?? varsayilan;
 
     [STAThread]
-    public static void Main(string[] a)
+    public static void Main(string[] args)
     {
-        Gunlukle($"başladı sürüm={Surum.Goster} os={Environment.OSVersion} 64bit={Environment.Is64BitProcess} args=[{string.Join(' ', a)}]");
+        Gunlukle($"başladı sürüm={Surum.Goster} os={Environment.OSVersion} 64bit={Environment.Is64BitProcess} args=[{string.Join(' ', args)}]");
         AppDomain.CurrentDomain.UnhandledException += (_, e) => Gunlukle("YAKALANMAYAN: " + (e.ExceptionObject as Exception));
         System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, e) => { Gunlukle("GÖREV HATASI: " + e.Exception); e.SetObserved(); };
         try
         {
-            if (a.Contains("--kaldir"))
+            if (args.Contains("--kaldir"))
             {
                 Kurulum.Kaldir();
                 return;
             }
 
             // Otomatik güncelleme: geliştirici aracı olan "yakala-testi" çağrısında atlanır.
-            if (a.Length == 0 || a[0] != "yakala-testi")
+            if (args.Length == 0 || args[0] != "yakala-testi")
             {
                 try
                 {
@@ -63,9 +63,9 @@ internal static class Program
                 }
             }
 
-            if (a.Length >= 1 && a[0] == "yakala-testi")
+            if (args.Length >= 1 && args[0] == "yakala-testi")
             {
-                var az = a.Length > 1 && int.TryParse(a[1], out var v) ? v : 0;
+                var az = args.Length > 1 && int.TryParse(args[1], out var v) ? v : 0;
                 using var yk = new EkranYakala { AzamiGenislik = az };
                 var bilgi = yk.Bilgi();
                 var par = yk.DegisenParcalar(60);
@@ -81,7 +81,7 @@ internal static class Program
             }
 
             Gunlukle("arayüz başlıyor");
-            BuildAvaloniaApp().StartWithClassicDesktopLifetime(a);
+            BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
             Gunlukle("normal çıkış");
         }
         catch (Exception ex)
@@ -115,10 +115,9 @@ internal static class Program
 
     public static AppBuilder BuildAvaloniaApp()
     {
-        var uyg = AppBuilder.Configure<App>()
+        return AppBuilder.Configure<App>()
             .UsePlatformDetect()
-            .LogToTrace();
-        var win = new global::Avalonia.Win32PlatformOptions { RenderingMode = [global::Avalonia.Win32RenderingMode.Software] };
-        return uyg.With(win);
+            .LogToTrace()
+            .With(new Win32PlatformOptions { RenderingMode = [Win32RenderingMode.Software] });
     }
 }
