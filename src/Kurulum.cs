@@ -51,8 +51,8 @@ public static class Kurulum
 
         using (var r = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) r?.SetValue("Destia", $"\"{HedefExe}\"");
 
-        var ud = $@"Software\Microsoft\Windows\CurrentVersion\Uninstall\GalmeTro";
-        using (var k = Registry.CurrentUser.CreateSubKey(ud))
+        var kaldirmaAnahtari = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\GalmeTro";
+        using (var k = Registry.CurrentUser.CreateSubKey(kaldirmaAnahtari))
         {
             var ver = typeof(Kurulum).Assembly.GetName().Version?.ToString() ?? "1.0";
             k?.SetValue("DisplayName", "Destia");
@@ -117,24 +117,24 @@ public static class Kurulum
     [ComImport, Guid("000214F9-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IShellLinkW
     {
-        void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder p0, int p1, nint p2, uint p3);
-        void GetIDList(out nint p0);
-        void SetIDList(nint p0);
-        void GetDescription([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder p0, int p1);
-        void SetDescription([MarshalAs(UnmanagedType.LPWStr)] string p0);
-        void GetWorkingDirectory([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder p0, int p1);
-        void SetWorkingDirectory([MarshalAs(UnmanagedType.LPWStr)] string p0);
-        void GetArguments([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder p0, int p1);
-        void SetArguments([MarshalAs(UnmanagedType.LPWStr)] string p0);
-        void GetHotkey(out short p0);
-        void SetHotkey(short p0);
-        void GetShowCmd(out int p0);
-        void SetShowCmd(int p0);
-        void GetIconLocation([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder p0, int p1, out int p2);
-        void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string p0, int p1);
-        void SetRelativePath([MarshalAs(UnmanagedType.LPWStr)] string p0, uint p1);
-        void Resolve(nint p0, uint p1);
-        void SetPath([MarshalAs(UnmanagedType.LPWStr)] string p0);
+        void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder pszFile, int cch, nint pfd, uint fFlags);
+        void GetIDList(out nint ppidl);
+        void SetIDList(nint pidl);
+        void GetDescription([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder pszName, int cch);
+        void SetDescription([MarshalAs(UnmanagedType.LPWStr)] string pszName);
+        void GetWorkingDirectory([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder pszDir, int cch);
+        void SetWorkingDirectory([MarshalAs(UnmanagedType.LPWStr)] string pszDir);
+        void GetArguments([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder pszArgs, int cch);
+        void SetArguments([MarshalAs(UnmanagedType.LPWStr)] string pszArgs);
+        void GetHotkey(out short pwHotkey);
+        void SetHotkey(short wHotkey);
+        void GetShowCmd(out int piShowCmd);
+        void SetShowCmd(int iShowCmd);
+        void GetIconLocation([Out, MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder pszIconPath, int cch, out int piIcon);
+        void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string pszIconPath, int iIcon);
+        void SetRelativePath([MarshalAs(UnmanagedType.LPWStr)] string pszPathRel, uint dwReserved);
+        void Resolve(nint hwnd, uint fFlags);
+        void SetPath([MarshalAs(UnmanagedType.LPWStr)] string pszFile);
     }
 
     [ComImport, Guid("0000010B-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
